@@ -357,8 +357,20 @@ namespace SDK_LIB
         }
         public static string paramOpen(Dictionary<string,string> hashtable, CommandUplink uc)
         {
-            string sb = "";
+            string sb = "file: " + g_dock_filename + "  open fail";
+            if (uc.result() == 0)
+            {
+                sb = "file: " + g_dock_filename + "  open success, fd: " + replyValue(uc);
+            }
             return sb;
+        }
+        /// <summary>
+        /// A file reply's data starts with a 4-byte big-endian value: the fd, a byte count, a
+        /// position or a length, by operation.
+        /// </summary>
+        private static int replyValue(CommandUplink uc)
+        {
+            return Util.byteArrayToInt(uc.getBytes(0, 4));
         }
         public static string paramClose(Dictionary<string,string> hashtable, CommandUplink uc)
         {
@@ -379,30 +391,66 @@ namespace SDK_LIB
         }
         public static string paramRead(Dictionary<string,string> hashtable, CommandUplink uc)
         {
-            return "";
+            string sb = "file: " + g_dock_filename + "  read fail";
+            if (uc.result() == 0)
+            {
+                SetfileDataLen(replyValue(uc));
+                sb = "file: " + g_dock_filename + "  read success, data: " + Convert.ToBase64String(uc.getBytes(4, GetfileDataLen()));
+            }
+            return sb;
         }
         public static string paramList(Dictionary<string,string> hashtable, CommandUplink uc)
         {
-            string sb = "";
+            string sb = "file: " + g_dock_filename + "  list fail";
+            if (uc.result() == 0)
+            {
+                // After the value, each name is a length byte and its characters.
+                List<string> names = new List<string>();
+                for (int offset = 4; offset < uc.length(); offset += 1 + uc.getByte(offset))
+                {
+                    names.Add(System.Text.Encoding.ASCII.GetString(uc.getBytes(offset + 1, uc.getByte(offset))));
+                }
+                sb = "file: " + g_dock_filename + "  list success, files: " + string.Join(", ", names);
+            }
             return sb;
         }
         public static string paramSeek(Dictionary<string,string> hashtable, CommandUplink uc)
         {
-            string sb = "";
+            string sb = "file: " + g_dock_filename + "  seek fail";
+            if (uc.result() == 0)
+            {
+                SetSeekPosition(replyValue(uc));
+                sb = "file: " + g_dock_filename + "  seek success, position: " + GetSeekPosition();
+            }
             return sb;
         }
         public static string paramTotalLen(Dictionary<string,string> hashtable, CommandUplink uc)
         {
-            string sb = "";
+            string sb = "file: " + g_dock_filename + "  length fail";
+            if (uc.result() == 0)
+            {
+                SetfileDataLen(replyValue(uc));
+                sb = "file: " + g_dock_filename + "  length success, length: " + GetfileDataLen();
+            }
             return sb;
         }
         public static string paramWrite(Dictionary<string,string> hashtable, CommandUplink uc)
         {
-            return "";
+            string sb = "file: " + g_dock_filename + "  write fail";
+            if (uc.result() == 0)
+            {
+                sb = "file: " + g_dock_filename + "  write success, written: " + replyValue(uc);
+            }
+            return sb;
         }
         public static string paramDelete(Dictionary<string,string> hashtable, CommandUplink uc)
         {
-            return "";
+            string sb = "file: " + g_dock_filename + "  delete fail";
+            if (uc.result() == 0)
+            {
+                sb = "file: " + g_dock_filename + "  delete success";
+            }
+            return sb;
         }
         public static bool packetOpenParam(Dictionary<string,string> hashtable)
         {
@@ -476,7 +524,7 @@ namespace SDK_LIB
         }
         /// <summary>
         /// Picks the reply formatter from Ftype, so SetFileOperType must be called before the
-        /// request is made. Only close produces text; the other operations return "".
+        /// request is made.
         /// </summary>
         public static string ParseResponse(Dictionary<string, string> hashtable, CommandUplink uc)
         {
