@@ -29,7 +29,6 @@ namespace Windows.Networking.Sockets
 {
     public enum SocketProtectionLevel
     {
-        PlainSocket,
         BluetoothEncryptionAllowNullAuthentication
     }
 
