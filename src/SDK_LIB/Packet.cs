@@ -54,27 +54,17 @@ namespace SDK_LIB
             Array.Resize(ref frame, len + 4);
             frame[1] = (byte)(len >> 8);
             frame[2] = (byte)len;
-            frame[len + 3] = xor(frame);
+            frame[len + 3] = VPos.verify_Xor(frame);
         }
 
         public bool validCRC()
         {
-            return frame.Length > 8 && frame[frame.Length - 1] == xor(frame);
+            return frame.Length > 8 && frame[frame.Length - 1] == VPos.verify_Xor(frame);
         }
 
         public byte[] getBytes()
         {
             return frame;
-        }
-
-        private static byte xor(byte[] bytes)
-        {
-            byte x = 0;
-            for (int i = 0; i < bytes.Length - 1; i++)
-            {
-                x ^= bytes[i];
-            }
-            return x;
         }
     }
 }

@@ -108,7 +108,7 @@ public abstract class VPos : IDisposable
         this.needQuit = needQuit;
     }
 
-    private static byte verify_Xor(byte[] bytes)
+    internal static byte verify_Xor(byte[] bytes)
     {
         byte xor_b = bytes[0];
 

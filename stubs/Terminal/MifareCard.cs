@@ -60,12 +60,12 @@ namespace Terminal
                         break;
                     case 0x05:
                         int at = offset(data[2]);
-                        int value = BinaryPrimitives.ReadInt32LittleEndian(memory.AsSpan(at));
                         if (!isValueBlock(at))
                         {
                             reply[1] = 6;
                             break;
                         }
+                        int value = BinaryPrimitives.ReadInt32LittleEndian(memory.AsSpan(at));
                         int amount = BinaryPrimitives.ReadInt32LittleEndian(bytes(data, 3, 4));
                         value = data[1] == 0x01 ? value + amount : data[1] == 0x02 ? value - amount : throw new ArgumentException("kind");
                         BinaryPrimitives.WriteInt32LittleEndian(memory.AsSpan(at), value);
