@@ -116,8 +116,10 @@ namespace RalnoNor
          public static String getEnDeRSA(String modulus, String Exponent, String value)
          {
 
-             modulus = "85C7BCD4CC37927745309806E2D59CF8519011FD9A37BB438D3CD3EBBA29F9687A3B62E7FF3B33F68F97B36E2963446ED8BCADECD45330E77720DCD46F7C79D4536BDE1352728EB41C7E48F87E922B4EDF1C02B79D07E400717BCEC4355773A6A4FFF2B49DF705D226D264BEF0CF4EF4B14A7B32BFA9CE6042BA9DAB8CF516D6";
-             return modulus;
+             Org.BouncyCastle.Math.BigInteger n = new Org.BouncyCastle.Math.BigInteger(modulus, 16);
+             Org.BouncyCastle.Math.BigInteger e = new Org.BouncyCastle.Math.BigInteger(Exponent, 16);
+             byte[] result = new Org.BouncyCastle.Math.BigInteger(value, 16).ModPow(e, n).ToByteArrayUnsigned();
+             return ToHexString(result).PadLeft(modulus.Length, '0');
          }
 
          public static RSACryptoServiceProvider CreatRsaPublickKeyModuls(String modulus, String publicExponent)

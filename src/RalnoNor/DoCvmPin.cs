@@ -200,7 +200,7 @@ namespace RalnoNor
             Tip.d("     pinTryLimit=" + pinTryLimit);
 		
             int pinLen = pin.Length;
-            pin = "4" + pinLen.ToString() + pin;
+            pin = "4" + pinLen.ToString("X") + pin;
 
             for (int i = 0; i < 14 - pinLen; i++)
             {

@@ -415,6 +415,7 @@ namespace SDK_LIB
                 return;
             }
             this.deviceService = deviceService;
+            blueToothAddress = deviceService.ConnectionHostName.CanonicalName;
         }
     }
 }

@@ -1,6 +1,6 @@
 // Stand-in for the Mifare card in the terminal's field, part of the terminal stand-in: one card with
 // 1 KiB of memory (64 blocks of 16 bytes, seen as 4-byte pages by the Ultralight operations). Every
-// reply is computed from that memory and the request, as ../shared/terminal-protocol.md says.
+// reply is computed from that memory and the request.
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;

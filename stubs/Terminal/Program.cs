@@ -1,6 +1,7 @@
 // Stand-in for the payment terminal, which can't be had here. It listens on 127.0.0.1 only, serves
-// one connection after another and answers the SDK's frames as ../shared/terminal-protocol.md says,
-// computing each reply from the request; it prints a line for each frame it answers.
+// one connection after another and answers the SDK's frames (the frame is described on SDK_LIB's
+// Packet, the secure frame below), computing each reply from the request; it prints a line for each
+// frame it answers.
 // Start: dotnet run --project stubs/Terminal -- PORT [SESSIONKEYHEX]
 using System;
 using System.IO;

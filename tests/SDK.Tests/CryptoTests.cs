@@ -1,4 +1,5 @@
 using System.IO;
+using System.Numerics;
 using System.Security.Cryptography;
 using System.Text;
 using Org.BouncyCastle.Crypto;
@@ -68,6 +69,24 @@ namespace SDK.Tests
             byte[] cipher = CrptionRSA.Encrypt("PIN 1234", publicKey);
             byte[] plain = CrptionRSA.Decrypt(Util.byteArray2Hex(cipher), rsa.ToXmlString(true));
             Assert.Equal("PIN 1234", Encoding.UTF8.GetString(plain));
+        }
+
+        [Fact]
+        public void getEnDeRsaEncryptsWithPublicExponentAndDecryptsWithPrivate()
+        {
+            RSAParameters key = RSA.Create(1024).ExportParameters(true);
+            string modulus = Util.byteArray2Hex(key.Modulus);
+            string value = "00" + Util.byteArray2Hex(RandomNumberGenerator.GetBytes(key.Modulus.Length - 1));
+            string cipher = CrptionRSA.getEnDeRSA(modulus, Util.byteArray2Hex(key.Exponent), value);
+            BigInteger expected = BigInteger.ModPow(unsigned(value), unsigned(Util.byteArray2Hex(key.Exponent)), unsigned(modulus));
+            Assert.Equal(expected, unsigned(cipher));
+            Assert.Equal(modulus.Length, cipher.Length);
+            Assert.Equal(value, CrptionRSA.getEnDeRSA(modulus, Util.byteArray2Hex(key.D), cipher));
+        }
+
+        private static BigInteger unsigned(string hex)
+        {
+            return new BigInteger(Util.HexStringToByteArray(hex), true, true);
         }
     }
 }

@@ -59,6 +59,7 @@ namespace SDK.Tests
             Assert.Equal(pinBlock(key, "441234AAAAAAAAAA0123456789ABCDEF", "44761739001010010000000000000000"), DoCvmPin.buildCvmPinBlock("1234"));
             DoCvmPin.encryptData["PAN"] = "123456789";
             Assert.Equal(pinBlock(key, "46123456AAAAAAAA0123456789ABCDEF", "00001234567890000000000000000000"), DoCvmPin.buildCvmPinBlock("123456"));
+            Assert.Equal(pinBlock(key, "4C123456789012AA0123456789ABCDEF", "00001234567890000000000000000000"), DoCvmPin.buildCvmPinBlock("123456789012"));
         }
 
         private static string pinBlock(string key, string pinField, string panField)
