@@ -77,8 +77,9 @@ namespace SDK.Tests
             RSAParameters key = RSA.Create(1024).ExportParameters(true);
             string modulus = Util.byteArray2Hex(key.Modulus);
             string value = "00" + Util.byteArray2Hex(RandomNumberGenerator.GetBytes(key.Modulus.Length - 1));
-            string cipher = CrptionRSA.getEnDeRSA(modulus, Util.byteArray2Hex(key.Exponent), value);
-            BigInteger expected = BigInteger.ModPow(unsigned(value), unsigned(Util.byteArray2Hex(key.Exponent)), unsigned(modulus));
+            string exponent = Util.byteArray2Hex(key.Exponent);
+            string cipher = CrptionRSA.getEnDeRSA(modulus, exponent, value);
+            BigInteger expected = BigInteger.ModPow(unsigned(value), unsigned(exponent), unsigned(modulus));
             Assert.Equal(expected, unsigned(cipher));
             Assert.Equal(modulus.Length, cipher.Length);
             Assert.Equal(value, CrptionRSA.getEnDeRSA(modulus, Util.byteArray2Hex(key.D), cipher));
