@@ -193,8 +193,8 @@ namespace RalnoNor
 
 
             Tip.d("buildCvmPinBlock---->>>");
-            Tip.d("     randomData=" + randomData);
-            Tip.d("     pan=" + pan);
+            Tip.d("     randomData length=" + randomData.Length);
+            Tip.d("     pan length=" + pan.Length);
             Tip.d("     AESKey length=" + AESKey.Length);
             Tip.d("     isOnline=" + isOnline);
             Tip.d("     pinTryLimit=" + pinTryLimit);
@@ -230,7 +230,7 @@ namespace RalnoNor
                 }
             }
 
-            Tip.d("pan b =" + pinCard);
+            Tip.d("pan b length=" + pinCard.Length);
             string es_pin = Util.byteArray2Hex(CryptionAES.AESEncrypt_ECB(pin, AESKey));
 
             pin = Util.xor16(Util.HexStringToByteArray(es_pin), Util.HexStringToByteArray(pinCard));

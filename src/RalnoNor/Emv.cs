@@ -393,7 +393,7 @@ namespace RalnoNor
             //strip off the tags
             var tag_start = data.IndexOf(tag_head);
             var tag_end = data.IndexOf(tag_tail);
-            value = data.Substring((int)tag_start + 6, (int)(tag_end - tag_start - 6));
+            value = data.Substring((int)tag_start + tag_head.Length, (int)(tag_end - tag_start - tag_head.Length));
             Tip.d("emv--> value=" + value + "\r\n");
             return value;
         }
@@ -412,12 +412,12 @@ namespace RalnoNor
             string tag_tail = "</" + tag + ">";
             var tagBegin = data.IndexOf(tag_head);
             var tagEnd = data.IndexOf(tag_tail);
-            value = data.Substring(((int)tagBegin + 6), (int)(tagEnd - tagBegin - 6));
+            value = data.Substring(((int)tagBegin + tag_head.Length), (int)(tagEnd - tagBegin - tag_head.Length));
 
             Tip.d("replace value=" + value + "\r\n");
 
-            str = data.Remove(tagBegin + 6, value.Length);
-            str = str.Insert(tagBegin + 6, replace_value);
+            str = data.Remove(tagBegin + tag_head.Length, value.Length);
+            str = str.Insert(tagBegin + tag_head.Length, replace_value);
             Tip.d("     before sStuName" + data + "\r\n");
             return str;
         }
@@ -496,7 +496,7 @@ namespace RalnoNor
             //strip off the tags
             var tag_start = data.IndexOf(tag_head);
             var tag_end = data.IndexOf(tag_tail);
-            value = data.Substring((int)tag_start + 6, (int)(tag_end - tag_start - 6));
+            value = data.Substring((int)tag_start + tag_head.Length, (int)(tag_end - tag_start - tag_head.Length));
 
             Tip.d("emv--> value=" + value + "\r\n");
             return value;

@@ -11,12 +11,12 @@ namespace SDK_LIB
         /**
              * plainText's Length = n*16
              */
-        if (str.Length % 16 != 0)
+        if (str.Length % 32 != 0)
         {
-            int length = str.Length % 16;
-            for (int i = 0; i < 16 - length; i++)
+            int length = str.Length % 32;
+            for (int i = 0; i < 32 - length; i++)
             {
-                str += " ";
+                str += "0";
             }
 
         }
@@ -54,12 +54,12 @@ namespace SDK_LIB
     public static byte[] AESEncrypt_CBC(String str, String key,
                                    String Iv)
     {
-        if (str.Length % 16 != 0)
+        if (str.Length % 32 != 0)
         {
-            int length = str.Length % 16;
-            for (int i = 0; i < 16 - length; i++)
+            int length = str.Length % 32;
+            for (int i = 0; i < 32 - length; i++)
             {
-                str += " ";
+                str += "0";
             }
 
         }

@@ -267,6 +267,7 @@ namespace SDK_LIB
                 // not from the decoded length.
                 dockContent = Convert.FromBase64String(Content);
                 ContentLen = Convert.ToInt32(dockContentLen);
+                Array.Resize(ref buffer, Math.Max(buffer.Length, i + 4 + ContentLen));
                 buffer[i++] = (byte)((ContentLen >> 24) & 0xFF);
                 buffer[i++] = (byte)((ContentLen >> 16) & 0xFF);
                 buffer[i++] = (byte)((ContentLen >> 8) & 0xFF);

@@ -357,7 +357,7 @@ namespace SDK_LIB
                         offset += 1;
                         var secStatus = Util.byteArray2Hex(uPlink.getBytes(offset, 1));//sec  status
                         offset += 1;
-                        dataResult = blockStatus + ":" + secStatus;
+                        dataResult += (dataResult == "" ? "" : ",") + blockStatus + ":" + secStatus;
                         if (offset == len2)
                         {// last 
                             status = secStatus;
@@ -394,7 +394,7 @@ namespace SDK_LIB
                         offset += 1;
                         var data = Util.byteArray2Hex(uPlink.getBytes(offset, 16));// data
                         var da = blockStatus + ":" + secStatus + ":" + data;
-                        dataResult = da;
+                        dataResult += (dataResult == "" ? "" : ",") + da;
                         offset += 16;
                         if (offset == len)
                         {// last 

@@ -453,6 +453,7 @@ public abstract class VPos : IDisposable
             catch (Exception e)
             {
                 Tip.d("exception" + e + "\r\n");
+                return UPDATE_STATE.FAIL;
             }
 
 
@@ -559,6 +560,8 @@ public abstract class VPos : IDisposable
                                     }
                                 }
                         }
+                    if (!bol)
+                        return UPDATE_STATE.FAIL;
                     break;
                 case 0x04:
                     Tip.d("     update disconnect...");
@@ -649,6 +652,7 @@ public abstract class VPos : IDisposable
                 default:
                     break;
             }
+            progress = (int)(g_UpgPackDataIndex * 1.0f / upgPack_totalLen * 100);
             Tip.d("     update progress:  " + progress);
         } while (g_UpgPackDataLen != 0);
 
@@ -721,13 +725,14 @@ public abstract class VPos : IDisposable
         Tip.d("receiveCommandWaitResult");
         setNeedQuit(false);
         int delay1 = (delay + 5) * 1000;
+        DateTime deadline = DateTime.Now.AddMilliseconds(delay1);
         while (uc.commandID() == CmdId.CMDID_WAITING ||
                 uc.commandID() == CmdId.CMDID_EMV_TRANS_PLS_SEE_PHONE)
         {
-            delay1--;
+            delay1 = (int)(deadline - DateTime.Now).TotalMilliseconds;
             sleepMs(1);
 
-            if (delay1 == 0)
+            if (delay1 <= 0)
             {
                 uc = null;
                 break;

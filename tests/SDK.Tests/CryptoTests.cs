@@ -25,6 +25,9 @@ namespace SDK.Tests
             string iv = "000102030405060708090A0B0C0D0E0F";
             Assert.Equal("7649ABAC8119B246CEE98E9B12E9197D", Util.byteArray2Hex(CryptionAES.AESEncrypt_CBC(Plain, Key, iv)));
             Assert.Equal(Plain, Util.byteArray2Hex(CryptionAES.AESDecrypt_CBC("7649ABAC8119B246CEE98E9B12E9197D", Key, iv)));
+            string zeros = new string('0', 16);
+            Assert.Equal(CryptionAES.AESEncrypt_ECB(Plain.Substring(0, 16) + zeros, Key), CryptionAES.AESEncrypt_ECB(Plain.Substring(0, 16), Key));
+            Assert.Equal(CryptionAES.AESEncrypt_CBC(Plain.Substring(0, 10) + "000000" + zeros, Key, iv), CryptionAES.AESEncrypt_CBC(Plain.Substring(0, 10), Key, iv));
         }
 
         [Fact]

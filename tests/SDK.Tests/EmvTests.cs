@@ -1,3 +1,5 @@
+using System;
+using System.IO;
 using System.Linq;
 using System.Security.Cryptography;
 using RalnoNor;
@@ -56,7 +58,19 @@ namespace SDK.Tests
             DoCvmPin.encryptData["AESKey"] = key;
             DoCvmPin.encryptData["RandomData"] = "0123456789ABCDEF0123456789ABCDEF";
             DoCvmPin.encryptData["PAN"] = "4761739001010010";
-            Assert.Equal(pinBlock(key, "441234AAAAAAAAAA0123456789ABCDEF", "44761739001010010000000000000000"), DoCvmPin.buildCvmPinBlock("1234"));
+            StringWriter log = new StringWriter();
+            TextWriter error = Console.Error;
+            Console.SetError(log);
+            try
+            {
+                Assert.Equal(pinBlock(key, "441234AAAAAAAAAA0123456789ABCDEF", "44761739001010010000000000000000"), DoCvmPin.buildCvmPinBlock("1234"));
+            }
+            finally
+            {
+                Console.SetError(error);
+            }
+            Assert.DoesNotContain("47617390", log.ToString());
+            Assert.DoesNotContain("0123456789ABCDEF", log.ToString());
             DoCvmPin.encryptData["PAN"] = "123456789";
             Assert.Equal(pinBlock(key, "46123456AAAAAAAA0123456789ABCDEF", "00001234567890000000000000000000"), DoCvmPin.buildCvmPinBlock("123456"));
             Assert.Equal(pinBlock(key, "4C123456789012AA0123456789ABCDEF", "00001234567890000000000000000000"), DoCvmPin.buildCvmPinBlock("123456789012"));

@@ -73,6 +73,10 @@ namespace SDK.Tests
             byte[] write = Dock.fileparampacket(request("fd", "258", "FileCtrl", "18", "FileName", "a", "Mode", "",
                     "FileContent", Convert.ToBase64String(new byte[] { 1, 2, 3 }), "FileContentLen", "3"));
             Assert.Equal("00000000010212" + "0161" + "00" + "00000003" + "010203", Util.byteArray2Hex(write));
+            byte[] content = Enumerable.Range(0, 2000).Select(b => (byte)b).ToArray();
+            byte[] large = Dock.fileparampacket(request("fd", "258", "FileCtrl", "18", "FileName", "a", "Mode", "",
+                    "FileContent", Convert.ToBase64String(content), "FileContentLen", "2000"));
+            Assert.Equal("00000000010212" + "0161" + "00" + "000007D0" + Util.byteArray2Hex(content), Util.byteArray2Hex(large));
             byte[] seek = Dock.fileparampacket(request("fd", "258", "FileCtrl", "15", "FileName", "a", "Mode", "", "offset", "300"));
             Assert.Equal("0000000001020F" + "0161" + "00" + "0000012C", Util.byteArray2Hex(seek));
         }

@@ -10,6 +10,7 @@ namespace SDK.Tests
         private class Recorder : BRIRIVEXService
         {
             public object result;
+            public Dictionary<string, string> batch;
             public readonly List<Error> errors = new List<Error>();
 
             public Recorder(VPos pos) : base(pos)
@@ -23,8 +24,8 @@ namespace SDK.Tests
             public override void onWriteMifareCardResult(bool success) { result = success; }
             public override void onOperateMifareCardResult(Dictionary<string, string> r) { result = r; }
             public override void onFinishMifareCardResult(bool success) { result = success; }
-            public override void onBatchReadMifareCardResult(string status, Dictionary<string, string> r) { result = status; }
-            public override void onBatchWriteMifareCardResult(string status, Dictionary<string, string> r) { result = status; }
+            public override void onBatchReadMifareCardResult(string status, Dictionary<string, string> r) { result = status; batch = r; }
+            public override void onBatchWriteMifareCardResult(string status, Dictionary<string, string> r) { result = status; batch = r; }
             public override void getMifareCardVersion(Dictionary<string, string> r) { result = r; }
             public override void getMifareReadData(Dictionary<string, string> r) { result = r; }
             public override void getMifareFastReadData(Dictionary<string, string> r) { result = r; }
@@ -93,7 +94,10 @@ namespace SDK.Tests
             Assert.StartsWith("SUCCESS:", status);
             Assert.Equal(8 + 16 * 36, status.Length);
             Assert.Contains("0900" + "00112233445566778899AABBCCDDEEFF" + "0A00", status);
+            Assert.Equal(16, service.batch["data"].Split(',').Length);
+            Assert.Contains("09:00:00112233445566778899AABBCCDDEEFF,0A:00:", service.batch["data"]);
             Assert.Equal("SUCCESS:0A000B00", service.run("1102" + "0A" + new string('1', 32) + "0B" + new string('2', 32)));
+            Assert.Equal("0A:00,0B:00", service.batch["data"]);
             Assert.Equal(new string('1', 32), service.read("0A"));
         }
 
