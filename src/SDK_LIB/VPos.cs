@@ -652,7 +652,7 @@ public abstract class VPos : IDisposable
                 default:
                     break;
             }
-            progress = (int)(g_UpgPackDataIndex * 1.0f / upgPack_totalLen * 100);
+            progress = getUpgraderProgress();
             Tip.d("     update progress:  " + progress);
         } while (g_UpgPackDataLen != 0);
 
