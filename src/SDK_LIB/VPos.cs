@@ -146,7 +146,7 @@ public abstract class VPos : IDisposable
         Tip.d("Sha result=" + Util.byteArray2Hex(shaResult));
 
         byte[] cmd = new byte[tmpLen];
-        Array.Copy(tmp, 022, cmd, 0, tmpLen);
+        Array.Copy(tmp, 22, cmd, 0, tmpLen);
         Tip.d("ClearCmd=" + Util.byteArray2Hex(cmd));
 
         HashAlgorithm sha = new SHA1CryptoServiceProvider();
@@ -258,7 +258,6 @@ public abstract class VPos : IDisposable
             senddata_tmp[index++] = Util.LONG_LH((ulong)data_len);
             senddata_tmp[index++] = Util.LONG_LL((ulong)data_len);
 
-            string data_str = Util.byteArray2Hex(data);
             HashAlgorithm sha = new SHA1CryptoServiceProvider();
 
             byte[] temphash = sha.ComputeHash(data);
@@ -283,10 +282,10 @@ public abstract class VPos : IDisposable
 
             byte[] param = new byte[senddata.Length + 5];
             index = 0;
-            param[index++] = (byte)0x4d;
+            param[index++] = 0x4d;
             param[index++] = Util.LONG_LH((ulong)senddata.Length + 1);
             param[index++] = Util.LONG_LL((ulong)senddata.Length + 1);
-            param[index++] = (byte)0x53;
+            param[index++] = 0x53;
 
             Array.Copy(senddata, 0, param, index, senddata.Length);
 
@@ -399,8 +398,6 @@ public abstract class VPos : IDisposable
 
     public byte[] receiveUpgradeData(int delay)
     {
-        byte[] result = new byte[0];
-
         Tip.d("     receiveUpgradeData----->>>>\r\n");
         clear();
 
@@ -670,9 +667,8 @@ public abstract class VPos : IDisposable
 
     public UPDATE_STATE updrader(String deviceAddress, bool isusbCahr)
     {
-        UPDATE_STATE ret = UPDATE_STATE.FAIL;
         Tip.d("Vpos-->upgrader");
-        ret = UpgradeProcess(null, 0, deviceAddress, isusbCahr);
+        UPDATE_STATE ret = UpgradeProcess(null, 0, deviceAddress, isusbCahr);
 
         close();
         setUpdate(false);
@@ -693,7 +689,7 @@ public abstract class VPos : IDisposable
         {
             p[0] = uc.commandID();
             c[0] = uc.result();
-            if ((p[0] == 0x21) || (p[0] == 0x24))
+            if ((p[0] == CmdId.CMDID_EXEC) || (p[0] == CmdId.CMDID_COMPLETED))
             {
                 b[0] = uc.commandCode();
                 b[1] = uc.subCommandCode();
@@ -713,10 +709,7 @@ public abstract class VPos : IDisposable
 
     public CommandUplink receiveCommandWaitResult(int delay)
     {
-        CommandUplink uc = null;
-
-
-        uc = receiveCommand(delay + 5);
+        CommandUplink uc = receiveCommand(delay + 5);
         if (uc == null)
         {
 
@@ -747,7 +740,6 @@ public abstract class VPos : IDisposable
             CommandDownlink dc =
                     new CommandDownlink(CmdId.CMDID_QUERY, 0, 0, 15);
             sendCommand(dc);
-            uc = null;
             uc = receiveCommand(20);
             if (uc == null) {
                 break;
@@ -757,7 +749,6 @@ public abstract class VPos : IDisposable
             if (uc.commandID() == CmdId.CMDID_PART_DATA) {
                 int cmdcode = uc.commandCode();
                 int subcmdcode = uc.subCommandCode();
-                bool blMore = true;
                 byte[] dat = new byte[20 * 1024];
                 int totalUcLen = 0;
                 Array.Copy(uc.getBytes(0, uc.length()), 0, dat, totalUcLen, uc.length());
@@ -781,7 +772,6 @@ public abstract class VPos : IDisposable
 
                     CommandDownlink dc = new CommandDownlink(CmdId.CMDID_PART_DATA, 0, 0x00, 15);
                     sendCommand(dc);
-                    uc = null;
                     uc = receiveCommand(20);
                     if (uc == null) {
                         break;
