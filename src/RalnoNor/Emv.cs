@@ -157,7 +157,7 @@ namespace RalnoNor
                     return 0;
                 }
 
-                T = (uint)(pTlvData[0]);
+                T = pTlvData[0];
             }
 
             return T;
@@ -207,13 +207,12 @@ namespace RalnoNor
                 return 0;
             }
             uint tLen = tlv_get_t_len(pTlvData);
-            var arr = new byte[pTlvData.Length - tLen];
-            arr = pTlvData.Skip((int)tLen).Take((int)(pTlvData.Length - tLen)).ToArray();
+            var arr = pTlvData.Skip((int)tLen).Take((int)(pTlvData.Length - tLen)).ToArray();
             if ((arr[0] & 0X80) == 0X80)
             {
                 if ((arr[0] & 0X7F) == 0X01)
                 {
-                    L = (uint)arr[1];
+                    L = arr[1];
                 }
                 else if ((arr[0] & 0X7F) == 0X02)
                 {
@@ -233,7 +232,7 @@ namespace RalnoNor
             }
             else
             {
-                L = (uint)arr[0];
+                L = arr[0];
             }
             return L;
         }
@@ -393,7 +392,7 @@ namespace RalnoNor
             //strip off the tags
             var tag_start = data.IndexOf(tag_head);
             var tag_end = data.IndexOf(tag_tail);
-            value = data.Substring((int)tag_start + tag_head.Length, (int)(tag_end - tag_start - tag_head.Length));
+            value = data.Substring(tag_start + tag_head.Length, tag_end - tag_start - tag_head.Length);
             Tip.d("emv--> value=" + value + "\r\n");
             return value;
         }
@@ -412,7 +411,7 @@ namespace RalnoNor
             string tag_tail = "</" + tag + ">";
             var tagBegin = data.IndexOf(tag_head);
             var tagEnd = data.IndexOf(tag_tail);
-            value = data.Substring(((int)tagBegin + tag_head.Length), (int)(tagEnd - tagBegin - tag_head.Length));
+            value = data.Substring(tagBegin + tag_head.Length, tagEnd - tagBegin - tag_head.Length);
 
             Tip.d("replace value=" + value + "\r\n");
 
@@ -496,7 +495,7 @@ namespace RalnoNor
             //strip off the tags
             var tag_start = data.IndexOf(tag_head);
             var tag_end = data.IndexOf(tag_tail);
-            value = data.Substring((int)tag_start + tag_head.Length, (int)(tag_end - tag_start - tag_head.Length));
+            value = data.Substring(tag_start + tag_head.Length, tag_end - tag_start - tag_head.Length);
 
             Tip.d("emv--> value=" + value + "\r\n");
             return value;
