@@ -144,17 +144,15 @@ namespace RalnoNor
          public static byte[] RSA_Encrypt(byte[] n,byte[] e, byte[] iBuf)
          {
              int iBufLen = iBuf.Length-11;
-             var arr = new byte[iBufLen]; 
-             arr= iBuf.Skip(11).Take(iBufLen).ToArray();
+             var arr = iBuf.Skip(11).Take(iBufLen).ToArray();
 
-             RSACryptoServiceProvider cc = new RSACryptoServiceProvider();
+             RSACryptoServiceProvider rsa = new RSACryptoServiceProvider();
 
              RSAParameters RSAKeyInfo = new RSAParameters();
              RSAKeyInfo.Modulus = n;
              RSAKeyInfo.Exponent = e;
-             cc.ImportParameters(RSAKeyInfo);
-             byte[] xx = cc.Encrypt(arr, true);
-             return xx;
+             rsa.ImportParameters(RSAKeyInfo);
+             return rsa.Encrypt(arr, true);
          }
        
 

@@ -68,17 +68,15 @@ namespace RalnoNor
             CommandDownlink command = null;
             CommandUplink upCommand = null;
             int idx = 0;
-            var data = new byte[0];
 
 
             var bs = Util.HexStringToByteArray(r1);
-            data = new byte[2 + bs.Length + 1];
+            var data = new byte[2 + bs.Length + 1];
 
             var rb1 = Util.HexStringToByteArray(r1.Trim());
-            var arrLen = new byte[2];
 
 
-            arrLen = Util.intToByte(bs.Length);
+            var arrLen = Util.intToByte(bs.Length);
 
             Tip.d("arrLen = " + arrLen.Length);
             if (arrLen[1] == 0x00)
@@ -128,8 +126,6 @@ namespace RalnoNor
 
             Tip.d("pinmode = " + pinmode );
 
-
-            Boolean isChangePin = false;
 
             Constants.emvTradeState = DoEmvApp.EmvTradeState.WAITING;
 

@@ -109,7 +109,7 @@ namespace SDK_LIB
         provider.GetBytes(data);
         String str = BitConverter.ToString(data);
 
-        string[] strArr = str.ToString().Split('-');
+        string[] strArr = str.Split('-');
 
         String data1 = "";
         foreach (string e in strArr)

@@ -87,12 +87,11 @@ namespace SDK_LIB
             }
             Tip.i("valueS:" + valueS);
             string addr = esc.getBlockaddr();
-            int addr1 = (Convert.ToInt32(addr, 16));
+            int addr1 = Convert.ToInt32(addr, 16);
             Tip.d("a:" + addr1.ToString());
             int addr2 = ~addr1;
             Tip.i("addr2:" + addr2.ToString());
-            int inta = 0xFF;
-            addr2 = addr2 & inta;
+            addr2 = addr2 & 0xFF;
             string addr3 = addr2.ToString("X");
             Tip.i("addr2:" + addr2.ToString());
             length = addr3.Length;
@@ -740,8 +739,7 @@ namespace SDK_LIB
                         String lenStr = Util.byteArray2Hex(len1);
                         Tip.i("result:" + Util.byteArray2Hex(len1) + "==" + len1.Length);
 
-                        int n1 = Convert.ToInt32(lenStr, 16);
-                        int responseLen = (int)(n1);
+                        int responseLen = Convert.ToInt32(lenStr, 16);
                         Tip.i("0f=========responseLen:" + responseLen);
                         offset += 4;
 
