@@ -429,8 +429,6 @@ public abstract class VPos : IDisposable
         int T, L;
         byte[] V = new byte[0];
 
-        int progress = (int)(g_UpgPackDataIndex * 1.0f / upgPack_totalLen * 100);
-
         Tip.w("Vpos UpgradeProcess address: " + address);
 
         do
@@ -649,8 +647,7 @@ public abstract class VPos : IDisposable
                 default:
                     break;
             }
-            progress = getUpgraderProgress();
-            Tip.d("     update progress:  " + progress);
+            Tip.d("     update progress:  " + getUpgraderProgress());
         } while (g_UpgPackDataLen != 0);
 
 
